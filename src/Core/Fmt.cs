@@ -1,0 +1,27 @@
+using System.Globalization;
+
+namespace Shorthand.Core;
+
+/// <summary>UI copy formatting: counts of things and durations in the shapes the UI reads.</summary>
+public static class Fmt
+{
+    /// <summary>Seconds as you'd read them: "12 seconds", "8 minutes", "1 h 36 min".</summary>
+    public static string Duration(double seconds)
+    {
+        if (seconds < 60) return Count((long)Math.Round(seconds), "second", "seconds");
+        if (seconds < 3600) return Count((long)Math.Round(seconds / 60), "minute", "minutes");
+        // From an hour up the format switches, e.g. 5760 s becomes "1 h 36 min"; TotalHours is
+        // truncated, so days fold into hours.
+        var t = TimeSpan.FromSeconds(seconds);
+        return $"{(int)t.TotalHours} h {t.Minutes} min";
+    }
+
+    /// <summary>"1 snippet" / "3 snippets".</summary>
+    public static string Count(long n, string one, string many) => n == 1 ? $"1 {one}" : $"{n:N0} {many}";
+
+    public static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+    /// <summary>Calendar day as yyyymmdd, so "today" and "the last 7 days" are cheap integer compares
+    /// instead of date arithmetic on every keystroke.</summary>
+    public static int Day(DateTime d) => d.Year * 10000 + d.Month * 100 + d.Day;
+}
