@@ -150,9 +150,9 @@ public static class Defaults
         // back on the next start.
         if (s.Seeded) return;
 
-        // Only this group is created with system: true; the typo group below is a plain group,
-        // which fits the user being able to turn it off.
-        var examples = db.AddGroup("Examples", "examples", system: true);
+        // Only this group has the kind "examples"; the typo group below has its own kind, and the
+        // user can turn either off.
+        var examples = db.AddGroup("Examples", "examples");
         // Every example defaults to a delimiter trigger that keeps the delimiter; the optional
         // callback overrides fields after the defaults are set and before the save, so its values
         // win.

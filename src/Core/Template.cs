@@ -84,7 +84,7 @@ public static partial class Template
         if (k=="clipboard") return new ClipPart();
         if (k=="/optional") return new OptEnd();
         // Both names are in Keys, so this indexer cannot throw.
-        if (k is "tab" or "enter") return new KeyPart(k, Keys[k], repeat: 1);
+        if (k is "tab" or "enter") return new KeyPart(k, Keys[k], Count: 1);
 
         // {optional:NAME} opens an optional run that {/optional} closes.
         if (k.StartsWith("optional:"))

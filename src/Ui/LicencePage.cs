@@ -133,7 +133,7 @@ public sealed class LicencePage : PageBase
 			: status.CanRun ? Kit.Accent : Kit.Watch;
 		_message.Text = status.State switch
 		{
-			LicenceState.Trial => "Everything works during the trial. After it ends, Shorthand stops working until a licence key is entered. Your snippets are kept and can still be exported.",
+			LicenceState.TrialActive => "Everything works during the trial. After it ends, Shorthand stops working until a licence key is entered. Your snippets are kept and can still be exported.",
 			LicenceState.TrialEnded => "The trial has ended. Enter a licence key to carry on.",
 			_ => status.Message
 		};

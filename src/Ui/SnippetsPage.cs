@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Shorthand.Core;
+using Trigger = Shorthand.Core.Trigger;
 
 namespace Shorthand.Ui;
 

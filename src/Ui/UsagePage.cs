@@ -87,7 +87,7 @@ public sealed class UsagePage : PageBase
 			(App.Data.Totals(Fmt.Day(monday)), $"since Monday {monday:d MMM}"),
 			(App.Data.Totals(Fmt.Day(new DateTime(today.Year, today.Month, 1))),
 				$"in {today:MMMM}"),
-			(App.Data.Totals(), "since Shorthand was installed")
+			(App.Data.Totals(0), "since Shorthand was installed")
 		};
 		// The three ranges line up by index with the three cards built in the constructor.
 		for (int i = 0; i < 3; i++)
@@ -107,7 +107,7 @@ public sealed class UsagePage : PageBase
 			$"Time saved = those keystrokes at your typing speed, counting 5 keystrokes as one word ({wpm} words per minute = {wpm * 5} keystrokes per minute). ",
 			"It is an estimate: it does not count the Shift key or corrections you would have made, nor the time spent filling in a form. Only a count per snippet per day is kept. What was inserted, and where, is not recorded.");
 
-		var rows = App.Data.UsageBySnippet();
+		var rows = App.Data.UsageBySnippet(0);
 		_table.SetRows(rows.Select(r => new[]
 		{
 			r.Name.Length > 0 ? r.Name : "(no name)",
