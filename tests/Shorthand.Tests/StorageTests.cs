@@ -86,3 +86,59 @@ public class StorageTests
         Assert.Equal((0, 3), Portability.ImportCsv(db, file, g.Id));
     }
 }
+
+/// <summary>The edges of storage, import, the start's switches and the figures shown.</summary>
+public class StorageEdgeTests
+{
+    [Fact]
+    public void SeedingHappensOnceAndCountsNeverGoBelowZero()
+    {
+        var db = Seeded.NewDb();
+        int n = db.Snippets().Count;
+        Defaults.Seed(db);
+        Assert.Equal(n, db.Snippets().Count);
+        Assert.Equal(["examples", "typos"], db.Groups().Select(g => g.Kind));
+
+        var ty = db.ByAbbr(";ty");
+        db.CountUse(ty.Id, 6);
+        db.CountUse(ty.Id, 6, by: -3);
+        Assert.Equal(new UsageTotals(0, 0), db.Totals(0));
+        Assert.Empty(db.UsageBySnippet(0));
+    }
+
+    [Fact]
+    public void ImportRefusesOtherFilesAndNamesBlankGroups()
+    {
+        var db = Seeded.NewDb(seed: false);
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "other.json"), "{\"Format\":\"something-else\"}");
+        Assert.Throws<InvalidDataException>(() => Portability.Import(db, Path.Combine(dir, "other.json")));
+
+        File.WriteAllText(Path.Combine(dir, "blank.shorthand"), "{\"Groups\":[{\"Name\":\"  \",\"Enabled\":false,\"Snippets\":[{\"Abbr\":\" ;b \",\"Content\":\"b\"}]}]}");
+        Assert.Equal((1, 1, 0), Portability.Import(db, Path.Combine(dir, "blank.shorthand")));
+        var group = Assert.Single(db.Groups());
+        Assert.Equal(("Imported", false), (group.Name, group.Enabled));
+        Assert.Equal(";b", Assert.Single(db.Snippets()).Abbr);
+
+        Assert.Equal([["a", "b;c"]], Portability.ParseCsv("\uFEFFa\t\"b;c\"\n\n"));
+        Assert.Equal([["1", "2", "3"], ["x"]], Portability.ParseCsv("1;2;3\rx"));
+    }
+
+    [Fact]
+    public void DataSwitchAndFiguresReadAsShown()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        Paths.Init(["--tray", "--data"]);
+        Assert.NotEqual(Path.Combine(dir, "shorthand.db"), Paths.DbFile);
+        Paths.Init(["--data", dir, "--data", "elsewhere"]);
+        Assert.Equal(Path.Combine(dir, "shorthand.db"), Paths.DbFile);
+        Assert.True(Paths.Overridden);
+
+        Assert.Equal("1 snippet", Fmt.Count(1, "snippet", "snippets"));
+        Assert.Equal("0 snippets", Fmt.Count(0, "snippet", "snippets"));
+        Assert.Equal("45 seconds", Fmt.Duration(45));
+        Assert.Equal("2 minutes", Fmt.Duration(100));
+        Assert.Equal("1 h 36 min", Fmt.Duration(5760));
+        Assert.Equal(20261216, Fmt.Day(new DateTime(2026, 12, 16)));
+    }
+}
