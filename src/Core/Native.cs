@@ -77,7 +77,7 @@ public static unsafe class Native
     [DllImport("user32.dll")] public static extern bool PostThreadMessageW(uint thread, uint msg, nuint wParam, nint lParam);
     [DllImport("user32.dll")] public static extern bool RegisterHotKey(nint hwnd, int id, uint mods, uint vk);
     [DllImport("user32.dll")] public static extern bool UnregisterHotKey(nint hwnd, int id);
-    [DllImport("kernel32.dll")] public static extern nint GetModuleHandleW(string? name);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] public static extern nint GetModuleHandleW(string? name);
     [DllImport("kernel32.dll")] public static extern uint GetCurrentThreadId();
 
     // -- windows and processes

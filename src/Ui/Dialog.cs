@@ -40,11 +40,10 @@ public static class Dialog
         if (owner is { IsVisible: true }) window.Owner = owner;
         var yes = Kit.Primary(ok, () => window.DialogResult = true);
         yes.IsDefault = true;
-        var no = Kit.Ghost(cancel ?? "", () => window.DialogResult = false);
-        no.IsCancel = true;
-        var buttons = cancel is null ? Kit.Inline(0, yes) : Kit.Inline(10, no, yes);
+        var buttons = Kit.Inline(10, cancel is null ? [yes] : [Kit.Ghost(cancel, () => window.DialogResult = false), yes]);
         buttons.HorizontalAlignment = HorizontalAlignment.Right;
         window.Content = new Border { Padding = new Thickness(24), Child = Kit.Stack(16, Kit.T(title, 16, bold: true, wrap: true), body, buttons) };
+        window.PreviewKeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) window.Close(); };
         window.SourceInitialized += (_, _) => MainWindow.TitleBar(window);
         return window.ShowDialog() == true;
     }

@@ -37,12 +37,8 @@ public sealed class TrialEndedScreen : UserControl
         };
     }
 
-    /// <summary>Bring the state and the Licence page up to date.</summary>
-    public void Render()
-    {
-        _state.Text = Licensing.ShortLabel(Licensing.Status);
-        _licence.Shown();
-    }
+    /// <summary>Bring the state up to date; the Licence page follows Licensing.Changed itself.</summary>
+    public void Render() => _state.Text = Licensing.ShortLabel(Licensing.Status);
 
     void Export()
     {
