@@ -28,9 +28,10 @@ public sealed unsafe class Engine
     bool _midWord;
     nint _window;
 
-    // The window in front, as the hook last saw it.
+    // The window in front, as the hook last saw it, and whether it is one of Shorthand's own.
     nint _front;
     string _app = "";
+    bool _own;
 
     bool _paused, _blocked, _hookInstalled;
     Thread? _thread;
@@ -225,6 +226,7 @@ public sealed unsafe class Engine
     {
         _front = window;
         Native.GetWindowThreadProcessId(window, out uint pid);
+        _own = pid == Environment.ProcessId;
         try
         {
             using var process = Process.GetProcessById((int)pid);
@@ -257,7 +259,8 @@ public sealed unsafe class Engine
         if ((flags & Native.LLKHF_UP) != 0) return false;
         var window = Native.GetForegroundWindow();
         if (window != _front) Foreground(window);
-        if (_blocked) return false;
+        // Shorthand's own windows are where snippets are written and fields filled in.
+        if (_blocked || _own) return false;
         if (vk == 0x08) { Back(); return false; }
         // Ctrl, Alt, the arrows, Home, End, Page Up/Down, Delete and Escape move or act rather
         // than type.
