@@ -304,11 +304,13 @@ public sealed unsafe class Engine
         }
     }
 
-    static ushort[] ReleaseModifiers()
+    /// <summary>Sends with the modifier keys still held released first and pressed again after.</summary>
+    static void WithModifiersUp(Action send)
     {
         var held = Modifiers.Where(k => Down(k)).ToArray();
         foreach (var k in held) Injector.KeyUp(k);
-        return held;
+        try { send(); }
+        finally { foreach (var k in held) Injector.KeyDown(k); }
     }
 
     void Expand(Snippet s, Match? m, nint target, (uint Vk, uint Scan, uint Flags)? swallowed)
@@ -330,28 +332,29 @@ public sealed unsafe class Engine
         ClipSnapshot? clipboard = null;
         bool pasted = false;
         _sending = true;
-        var modifiers = ReleaseModifiers();
         try
         {
-            if (m is not null) Injector.Backspace(TakeBack(m));
-            foreach (var segment in r.Segments)
+            WithModifiersUp(() =>
             {
-                switch (segment)
+                if (m is not null) Injector.Backspace(TakeBack(m));
+                foreach (var segment in r.Segments)
                 {
-                    case TextSeg t when !Pastes(t.Text): Injector.Type(t.Text); break;
-                    case TextSeg t: Paste(t.Text, null, null); break;
-                    case RichSeg rich: Paste(rich.Doc.ToPlain(), rich.Doc.ToClipboardHtml(), rich.Doc.ToRtf()); break;
-                    case KeySeg k: Injector.Tap(k.Vk, k.Count); break;
-                    case WaitSeg w: Thread.Sleep(w.Ms); break;
+                    switch (segment)
+                    {
+                        case TextSeg t when !Pastes(t.Text): Injector.Type(t.Text); break;
+                        case TextSeg t: Paste(t.Text, null, null); break;
+                        case RichSeg rich: Paste(rich.Doc.ToPlain(), rich.Doc.ToClipboardHtml(), rich.Doc.ToRtf()); break;
+                        case KeySeg k: Injector.Tap(k.Vk, k.Count); break;
+                        case WaitSeg w: Thread.Sleep(w.Ms); break;
+                    }
                 }
-            }
-            bool kept = m is not null && m.Delimiter != '\0' && s.KeepDelimiter;
-            if (kept) Injector.Type(m!.Delimiter.ToString());
-            if (r.CursorBack >= 0) Injector.Tap(0x25, r.CursorBack + (kept ? 1 : 0));
+                bool kept = m is not null && m.Delimiter != '\0' && s.KeepDelimiter;
+                if (kept) Injector.Type(m!.Delimiter.ToString());
+                if (r.CursorBack >= 0) Injector.Tap(0x25, r.CursorBack + (kept ? 1 : 0));
+            });
         }
         finally
         {
-            foreach (var k in modifiers) Injector.KeyDown(k);
             _sending = false;
             while (_held.TryDequeue(out var key)) Injector.ReplayKey(key.Vk, key.Scan, key.Flags);
         }
@@ -379,15 +382,13 @@ public sealed unsafe class Engine
         var snapshot = Clip.Save();
         // Emptied first, so that nothing selected gives no text rather than the old clipboard.
         Clip.Set("", null, null);
-        var modifiers = ReleaseModifiers();
-        string text;
-        try
+        string text = "";
+        WithModifiersUp(() =>
         {
             Injector.Copy();
             Thread.Sleep(150);
             text = Clip.GetText();
-        }
-        finally { foreach (var k in modifiers) Injector.KeyDown(k); }
+        });
         if (snapshot is not null) Clip.Restore(snapshot);
         NewSnippetRequested?.Invoke(text);
     }

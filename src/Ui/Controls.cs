@@ -59,7 +59,7 @@ public sealed class Table : UserControl
     public Table(params (string Header, double Weight, bool Right)[] columns)
     {
         _columns = columns;
-        Content = Kit.Stack(0, Line(columns.Select(c => c.Header).ToArray(), (_, _) => Kit.Faint, true), _rows);
+        Content = Kit.Stack(0, Line(columns.Select(c => c.Header).ToArray(), _ => Kit.Faint, true), _rows);
     }
 
     public void SetRows(IReadOnlyList<string[]> rows, Func<int, int, Brush>? colour = null, string empty = "")
@@ -69,17 +69,17 @@ public sealed class Table : UserControl
         for (int r = 0; r < rows.Count; r++)
         {
             int row = r;
-            _rows.Children.Add(Line(rows[r], (_, c) => colour?.Invoke(row, c) ?? Kit.Fg, false));
+            _rows.Children.Add(Line(rows[r], c => colour?.Invoke(row, c) ?? Kit.Fg, false));
         }
     }
 
-    Border Line(string[] cells, Func<int, int, Brush> colour, bool header)
+    Border Line(string[] cells, Func<int, Brush> colour, bool header)
     {
         var grid = new Grid();
         for (int c = 0; c < _columns.Length; c++)
         {
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(_columns[c].Weight, GridUnitType.Star) });
-            var text = Kit.T(c < cells.Length ? cells[c] : "", header ? 12 : 13, colour(0, c), header, !header);
+            var text = Kit.T(c < cells.Length ? cells[c] : "", header ? 12 : 13, colour(c), header, !header);
             text.TextAlignment = _columns[c].Right ? TextAlignment.Right : TextAlignment.Left;
             text.Margin = new Thickness(c == 0 ? 0 : 10, 0, 0, 0);
             Grid.SetColumn(text, c);
