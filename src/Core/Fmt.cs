@@ -8,11 +8,13 @@ public static class Fmt
     /// <summary>Seconds as you'd read them: "12 seconds", "8 minutes", "1 h 36 min".</summary>
     public static string Duration(double seconds)
     {
-        if (seconds < 60) return Count((long)Math.Round(seconds), "second", "seconds");
-        if (seconds < 3600) return Count((long)Math.Round(seconds / 60), "minute", "minutes");
+        // Each unit is chosen after rounding, so 59.7 s reads "1 minute" and 3590 s "1 h 0 min".
+        if (Math.Round(seconds) < 60) return Count((long)Math.Round(seconds), "second", "seconds");
+        var minutes = Math.Round(seconds / 60);
+        if (minutes < 60) return Count((long)minutes, "minute", "minutes");
         // From an hour up the format switches, e.g. 5760 s becomes "1 h 36 min"; TotalHours is
         // truncated, so days fold into hours.
-        var t = TimeSpan.FromSeconds(seconds);
+        var t = TimeSpan.FromMinutes(minutes);
         return $"{(int)t.TotalHours} h {t.Minutes} min";
     }
 

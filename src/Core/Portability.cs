@@ -71,9 +71,9 @@ public static class Portability
 
             foreach (Snippet s in eg.Snippets)
             {
-                // Duplicate test compares the untrimmed incoming Abbr with stored trimmed ones,
+                // Duplicate test compares the trimmed incoming Abbr with stored trimmed ones,
                 // case-sensitively.
-                if (existing.Any(e => e.GroupId == target.Id && e.Abbr == s.Abbr && e.Content == s.Content)) { nSkipped++; continue; }
+                if (existing.Any(e => e.GroupId == target.Id && e.Abbr == s.Abbr.Trim() && e.Content == s.Content)) { nSkipped++; continue; }
                 s.Id = 0; s.GroupId = target.Id; s.Abbr = s.Abbr.Trim();
                 db.SaveSnippet(s);
                 // Added to the in-memory list so a repeat within the same file is also skipped.

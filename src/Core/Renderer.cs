@@ -94,12 +94,23 @@ public static class Renderer
 		void Walk(Snippet snippet, Run? inherit, int depth, HashSet<long> chain)
 		{
 			bool bodyLevel = inherit is null;
+			// Whether the caller opened the block in progress, and whether an optional section in
+			// it was hidden.
+			bool opened = false, hid = false;
 			foreach(var (style, text, kind, start) in Pieces(snippet))
 			{
 				var ownStyle = inherit ?? style;
 				// Only the caller's own blocks count as document structure.
-				if(bodyLevel && snippet.Rich && start && !open.Contains(false))
-					b.StartBlock(kind);
+				if(bodyLevel && snippet.Rich && start)
+				{
+					// A block the caller opened, framing nothing at all once it is finished. One
+					// whose optional sections ended up showing nothing would otherwise type as an
+					// empty bullet.
+					if(opened && hid) b.DropEmptyBlock();
+					opened = !open.Contains(false);
+					hid = false;
+					if(opened) b.StartBlock(kind);
+				}
 				foreach(var part in PartsOf(snippet, text))
 				{
 					switch(part)
@@ -110,6 +121,7 @@ public static class Renderer
 							open.Push(ctx.Preview ||
 								(ctx.Values.TryGetValue("?" + o.Label.ToLowerInvariant(), out var v)
 									? v.Length > 0 : true));
+							hid |= !open.Peek();
 							break;
 						case OptEnd:
 							// An end with no matching start is ignored rather than throwing.
@@ -194,12 +206,8 @@ public static class Renderer
 							break;
 					}
 				}
-				// A block the caller opened, framing nothing at all. One left over
-				// inside an optional section that ends up showing nothing would
-				// otherwise type as an empty bullet.
-				if(bodyLevel && snippet.Rich && open.Contains(false))
-					b.DropEmptyBlock();
 			}
+			if(opened && hid) b.DropEmptyBlock();
 		}
 		Walk(s, null, 0, new() { s.Id });
 

@@ -292,6 +292,8 @@ public sealed class SnippetsPage : PageBase
 
     private void BuildSnippetList(long? select)
     {
+        // Pending edits are saved before Load replaces or refills the open snippet below.
+        Flush();
         var current = _groups.FirstOrDefault(g => g.Id == _groupId);
         _groupTitle.Text = current?.Name ?? "All snippets";
         _groupOn.Visibility = current == null ? Visibility.Collapsed : Visibility.Visible;

@@ -48,6 +48,15 @@ public class ExpansionTests
         var r = Expand(db, ";reply ", values: new() { ["name"] = "Ann", ["order number"] = "42", ["?mention delivery"] = "", ["courier"] = "DHL" })!;
         Assert.Empty(r.Problems);
         Assert.Equal("Hi Ann,\n\nThank you for your order 42. It was sent by DHL.\n\nthank you for shopping with us.", Seeded.Plain(r));
+
+        // A bullet that only an optional section answered empty fills is left out, whether the
+        // section sits in one run or spans several.
+        var bullets = new RichDoc { Blocks = [
+            new Block { Kind = BlockKind.Bullet, Runs = [new Run { Text = "a" }] },
+            new Block { Kind = BlockKind.Bullet, Runs = [new Run { Text = "{optional:Extra}b{/optional}" }] },
+            new Block { Kind = BlockKind.Bullet, Runs = [new Run { Text = "{optional:Extra}" }, new Run { Text = "Note:", Bold = true }, new Run { Text = " {/optional}c" }] }] };
+        var hidden = Renderer.Render(new Snippet { Rich = true, Content = bullets.ToJson() }, new RenderContext { Values = new Dictionary<string, string> { ["?extra"] = "" } });
+        Assert.Equal("• a\n• c", Seeded.Plain(hidden));
     }
 
     [Fact]
