@@ -73,8 +73,9 @@ public static class Portability
             {
                 // Duplicate test compares the trimmed incoming Abbr with stored trimmed ones,
                 // case-sensitively.
-                if (existing.Any(e => e.GroupId == target.Id && e.Abbr == s.Abbr.Trim() && e.Content == s.Content)) { nSkipped++; continue; }
-                s.Id = 0; s.GroupId = target.Id; s.Abbr = s.Abbr.Trim();
+                s.Abbr = s.Abbr.Trim();
+                if (existing.Any(e => e.GroupId == target.Id && e.Abbr == s.Abbr && e.Content == s.Content)) { nSkipped++; continue; }
+                s.Id = 0; s.GroupId = target.Id;
                 db.SaveSnippet(s);
                 // Added to the in-memory list so a repeat within the same file is also skipped.
                 existing.Add(s);
