@@ -7,7 +7,7 @@ namespace Shorthand.Core
     /// A date placeholder: the expression, its format, whether a time is
     /// included, and the original placeholder text.
     /// </summary>
-    public sealed record DatePart(string Expr, string Format, bool Time, string Raw) : Part;
+    public sealed record DatePart(string Expr, string? Format, bool Time, string Raw) : Part;
 
     /// <summary>
     /// Inserts the clipboard content at this position.

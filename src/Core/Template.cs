@@ -14,7 +14,7 @@ namespace Shorthand.Core;
 ///
 /// A token is `{` … `}` on one line, no more than 300 characters, with `\{` as the escape for a literal brace. An unknown or malformed token stays literal text.
 ///
-/// `{cursor}`, `{clipboard}`, `{tab}`, `{enter}`, `{key: NAME}` / `{key: NAME * N}`, `{wait: MS}`, `{snippet:NAME}`, `{optional:NAME}` … `{/optional}`, `{date …}` / `{time …}` with an optional `: offset`.
+/// `{cursor}`, `{clipboard}`, `{tab}`, `{enter}`, `{key: NAME}` / `{key: NAME * N}`, `{wait: MS}`, `{snippet:NAME}`, `{optional:NAME}` … `{/optional}`, `{date …}` / `{time …}` with an optional `: format`.
 ///
 /// `{field}` (free) / `{field = default}` / `{field: lines = …}` / `{field: choice = a | b | c}` — the first choice is the default.
 /// </summary>
@@ -114,13 +114,13 @@ public static partial class Template
         // is read as a field instead.
         if ((k.StartsWith("date") || k.StartsWith("time")) && (t.Length==4 || t[4]==' '|| t[4]=='+' || t[4]=='-'||t[4]==':'))
         {
-            // Everything after the first colon is the offset, so the format part cannot contain a
-            // colon.
+            // Everything after the first colon is the format, so the expression before it cannot
+            // contain a colon.
             int sep = t.IndexOf(':');
-            string fmt = (sep>=0 ? t[4..sep] : t[4..]).Trim();
-            string? offset = sep>=0 ? t[(sep+1)..] : null;
-            if (offset!=null && offset.Length==0) offset=null;
-            return new DatePart(fmt, offset, k.StartsWith("time"), "{"+inner+"}");
+            string expr = (sep>=0 ? t[4..sep] : t[4..]).Trim();
+            string? format = sep>=0 ? t[(sep+1)..] : null;
+            if (format!=null && format.Length==0) format=null;
+            return new DatePart(expr, format, k.StartsWith("time"), "{"+inner+"}");
         }
 
         var m = FieldPattern().Match(t);
