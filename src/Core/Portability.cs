@@ -110,7 +110,7 @@ public static class Portability
                 continue; // header row
             // Abbreviations longer than 40 characters are rejected; content is kept exactly,
             // untrimmed.
-            if (abbr.Length == 0 || content.Length == 0 || abbr.Length > 40) { skipped++; continue; }
+            if (abbr.Length == 0 || content.Length == 0 || abbr.Length > Matcher.MaxAbbreviation) { skipped++; continue; }
             if (existing.Any(e => e.GroupId == groupId && e.Abbr == abbr && e.Content == content)) { skipped++; continue; }
 
             var s = new Snippet

@@ -664,7 +664,7 @@ public sealed class SnippetsPage : PageBase
         Flush();
         var g = CurrentGroup;
         if (!everything && g == null) { Dialog.Inform(Win, "Choose a group first", "Choose the group to export, or use “Export everything”."); return; }
-        var file = Kit.AskSaveFile((everything ? "Shorthand snippets" : g.Name) + ".shorthand", "Shorthand snippets (*.shorthand)|*.shorthand|All files (*.*)|*.*", ".shorthand");
+        var file = Kit.AskSaveFile((everything ? "Shorthand snippets" : g.Name) + ".shorthand", Portability.FileFilter, ".shorthand");
         if (file == null) return;
         try
         {
@@ -680,7 +680,7 @@ public sealed class SnippetsPage : PageBase
     private void Import()
     {
         Flush();
-        var file = Kit.AskOpenFile("Shorthand snippets (*.shorthand)|*.shorthand|All files (*.*)|*.*");
+        var file = Kit.AskOpenFile(Portability.FileFilter);
         if (file == null) return;
         try
         {
