@@ -168,7 +168,7 @@ static class Clip
             try
             {
                 // Granule size rounds up — could be one char past the real data
-                int len = (int)Math.Min((long)(ulong)Native.GlobalSize(h) / 2, 2_000_000);
+                int len = (int)Math.Min((long)Native.GlobalSize(h) / 2, 2_000_000);
                 var span = new ReadOnlySpan<char>((void*)p, len);
                 int nul = span.IndexOf('\0');
                 return new string(nul < 0 ? span : span[..nul]);

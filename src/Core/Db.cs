@@ -195,10 +195,10 @@ public sealed class Db
             var now = Fmt.Now;
             var args = new[] {
                 ("$g", (object?)s.GroupId), ("$n", s.Name), ("$a", s.Abbr), ("$c", s.Content),
-                ("$r", (object?)(s.Rich ? 1 : 0)), ("$t", (int)s.Trigger), ("$k", (object?)(s.KeepDelimiter ? 1 : 0)),
-                ("$cs", (object?)(s.CaseSensitive ? 1 : 0)), ("$mc", (object?)(s.MatchCase ? 1 : 0)), ("$l", (object?)(s.Literal ? 1 : 0)),
-                ("$sc", (int)s.Scope), ("$ap", (object?)s.Apps), ("$e", (object?)(s.Enabled ? 1 : 0)), ("$now", (object?)now),
-                ("$id", (object?)s.Id) };
+                ("$r", s.Rich ? 1 : 0), ("$t", (int)s.Trigger), ("$k", s.KeepDelimiter ? 1 : 0),
+                ("$cs", s.CaseSensitive ? 1 : 0), ("$mc", s.MatchCase ? 1 : 0), ("$l", s.Literal ? 1 : 0),
+                ("$sc", (int)s.Scope), ("$ap", s.Apps), ("$e", s.Enabled ? 1 : 0), ("$now", now),
+                ("$id", s.Id) };
             if (s.Id == 0)
             {
                 // The insert binds every parameter except the trailing $id, since a new row takes

@@ -75,13 +75,10 @@ static class Injector
             // pauses.
             if (i > 0) Thread.Sleep(1);
             var slice = arr.Slice(i, Math.Min(Chunk, arr.Length - i));
-            unsafe
-            {
-                // slice is never empty here, because the loop runs only while i < arr.Length, so
-                // &slice[0] is valid. An empty list sends nothing.
-                fixed (Native.INPUT* p = &slice[0])
-                    Native.SendInput((uint)slice.Length, p, sizeof(Native.INPUT));
-            }
+            // slice is never empty here, because the loop runs only while i < arr.Length, so
+            // &slice[0] is valid. An empty list sends nothing.
+            fixed (Native.INPUT* p = &slice[0])
+                Native.SendInput((uint)slice.Length, p, sizeof(Native.INPUT));
         }
     }
 

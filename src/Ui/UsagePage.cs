@@ -44,7 +44,7 @@ public sealed class UsagePage : PageBase
 		});
 		clear.HorizontalAlignment = HorizontalAlignment.Left;
 		Content = Kit.Stack(14,
-			Kit.Row([.. _count.Select(s => (System.Windows.UIElement)Kit.Card(s))]),
+			Kit.Row([.. _count.Select(s => Kit.Card(s))]),
 			Kit.Titled("How the estimate is made", Kit.Stack(10,
 				_assumptions,
 				Kit.Inline(8, Kit.T("My typing speed:"),
