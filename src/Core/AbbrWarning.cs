@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Shorthand.Core;
 
 /// <summary>A warning about an abbreviation.</summary>
