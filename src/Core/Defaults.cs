@@ -212,12 +212,12 @@ public static class Defaults
 
         // Loose correction snippets. A distinct group, so a user turns them off
         // without losing the rest.
-        var dict = db.AddGroup("Common typos", "typos");
+        var typos = db.AddGroup("Common typos", "typos");
         // Each correction is saved with the correct word as both its name and its content, with
         // match case on, so the list must hold no duplicate abbreviation if each abbreviation
         // should map to one word.
         foreach (var (abbr, word) in Typos)
-            db.SaveSnippet(new Snippet { GroupId = dict.Id, Abbr = abbr, Name = word, Content = word,
+            db.SaveSnippet(new Snippet { GroupId = typos.Id, Abbr = abbr, Name = word, Content = word,
                                           Trigger = Trigger.Delimiter, KeepDelimiter = true, MatchCase = true });
 
         // The flag is set only after every snippet has been saved; if seeding fails partway, the

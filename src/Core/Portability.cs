@@ -47,7 +47,7 @@ public static class Portability
 
     /// <summary>Merge an export into this database. Groups are matched by name, and a snippet whose
     /// abbreviation and content already exist in its group is skipped — importing the same file twice
-    /// changes nothing. Returns (grouping count, snippets added, snippets skipped as already present).</summary>
+    /// changes nothing. Returns (groups matched or added, snippets added, snippets skipped as already present).</summary>
     public static (int, int, int) Import(Db db, string file)
     {
         ExportFile o = JsonSerializer.Deserialize<ExportFile>(File.ReadAllText(file), Json)
