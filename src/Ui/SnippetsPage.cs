@@ -76,13 +76,13 @@ public sealed class SnippetsPage : PageBase
             more);
         groupCommands.Margin = new(0, 10, -8, -8);
 
-        var leftHeader = new DockPanel();
+        var groupPane = new DockPanel();
         var groupsLabel = Kit.Caption("Groups");
         DockPanel.SetDock(groupsLabel, Dock.Top);
         DockPanel.SetDock(groupCommands, Dock.Bottom);
-        leftHeader.Children.Add(groupsLabel);
-        leftHeader.Children.Add(groupCommands);
-        leftHeader.Children.Add(_groupList);
+        groupPane.Children.Add(groupsLabel);
+        groupPane.Children.Add(groupCommands);
+        groupPane.Children.Add(_groupList);
         _groupList.SelectionChanged += (_, _) =>
         {
             // _loading is set while Reload refills the list; without this check, clearing and
@@ -115,17 +115,17 @@ public sealed class SnippetsPage : PageBase
 
         var searchStack = Kit.Stack(10, top, search);
         ((FrameworkElement)searchStack.Children[1]).SetValue(MarginProperty, new Thickness(0));
-        var right = new DockPanel();
+        var snippetPane = new DockPanel();
         DockPanel.SetDock(searchStack, Dock.Top);
         add.Margin = new(0, 10, 0, 0);
         DockPanel.SetDock(add, Dock.Bottom);
         _listEmpty.Margin = new(4, 12, 4, 0);
         DockPanel.SetDock(_listEmpty, Dock.Top);
         _snippetList.Margin = new(0, 8, 0, 0);
-        right.Children.Add(searchStack);
-        right.Children.Add(add);
-        right.Children.Add(_listEmpty);
-        right.Children.Add(_snippetList);
+        snippetPane.Children.Add(searchStack);
+        snippetPane.Children.Add(add);
+        snippetPane.Children.Add(_listEmpty);
+        snippetPane.Children.Add(_snippetList);
         _snippetList.SelectionChanged += (_, _) =>
         {
             // Selection changes made by BuildSnippetList itself run under _loading, and it calls
@@ -234,8 +234,8 @@ public sealed class SnippetsPage : PageBase
         grid.ColumnDefinitions.Add(new() { Width = new(300) });
         grid.ColumnDefinitions.Add(new());
 
-        var left = Kit.Card(leftHeader, 14);
-        var middle = Kit.Card(right, 14);
+        var left = Kit.Card(groupPane, 14);
+        var middle = Kit.Card(snippetPane, 14);
         middle.Margin = new(14, 0, 14, 0);
         var inner = new Grid();
         inner.Children.Add(_nothing);
