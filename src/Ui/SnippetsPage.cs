@@ -447,7 +447,7 @@ public sealed class SnippetsPage : PageBase
         var text = s.PlainContent;
         // Rich text, any newline or tab, or text longer than the TypeMaxChars setting is pasted;
         // everything else is typed. With a limit of 200, a 201-character line is pasted.
-        var pasted = s.Rich || text.Length > App.Data.LoadSettings().TypeMaxChars || text.Contains('\n') || text.Contains('\t');
+        var pasted = s.Rich || App.Engine.Pastes(text);
         notes.Add(pasted ? "Inserted by pasting; what was on the clipboard before is put back straight after." : "Short enough to be typed in directly.");
         _previewNote.Text = string.Join("\n", notes);
     }
